@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace GarlaTec.Launcher;
 
 public sealed record UpdateFile(string Path, long Size, string Sha256, string? Url, UrlMap? Urls,
-    DeltaPatch? Delta = null)
+    DeltaPatch? Delta = null, string? RemotePath = null)
 {
     [JsonIgnore] public bool FullFileAvailable => !string.IsNullOrWhiteSpace(Url) || Urls != null;
 }
@@ -21,7 +21,10 @@ public sealed record Manifest(
     string GameExecutable,
     DateTimeOffset PublishedAtUtc,
     string? Momentum,
-    ZipBase? ZipBase,
+    IReadOnlyList<TransportPackage>? TransportPackages,
     bool ReplaceUserFiles,
-    IReadOnlyList<UpdateFile> Files
+    IReadOnlyList<UpdateFile> Files,
+    bool PackageOnly = false
 );
+
+public sealed record TransportPackage(string Path, long Size, string Sha256, IReadOnlyList<string> Files);

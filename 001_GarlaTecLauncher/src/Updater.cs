@@ -293,7 +293,7 @@ public sealed class Updater(IFeed? feed, string publicKey, Action<string>? guard
     }
     // The manifest and signature are limited to 16 MiB and 16 KiB when read; the manifest is
     // parsed only after its RSA-PSS SHA-256 signature checks out.
-    var bytes = await feed!.ReadAsync(prefix + "manifest.json", 16L * 1024 * 1024, token);
+    var bytes = await feed!.ReadAsync(prefix + "manifest.json", UpdateRules.MaxManifestBytes, token);
     var signature = await feed!.ReadAsync(prefix + "manifest.sig", 16 * 1024, token);
     using var rsa = RSA.Create();
     rsa.ImportFromPem(publicKey);
@@ -310,7 +310,7 @@ public sealed class Updater(IFeed? feed, string publicKey, Action<string>? guard
   }
 
   private static Task<bool> BaseMatches(string path, DeltaPatch delta, CancellationToken token) =>
-    UpdateRules.Matches(path, new UpdateFile(delta.Path, delta.BaseSize, delta.BaseSha256, null, true), token);
+    UpdateRules.Matches(path, new UpdateFile(delta.Path, delta.BaseSize, delta.BaseSha256, null, null), token);
 
   // Check without installing.
   public Task<UpdatePlan> CheckAsync(string root, IProgress<ProgressInfo>? progress, CancellationToken token, bool forceFull = false) =>
@@ -427,7 +427,7 @@ public sealed class Updater(IFeed? feed, string publicKey, Action<string>? guard
           // archive is not already staged; for example files of 10 and 20 bytes in a 25-byte
           // package add 25, or 0 when the package is staged.
           bytes -= files.Sum(name => needed[name]);
-          if (!await UpdateRules.Matches(UpdateRules.Target(Path.Combine(Work(root), "transaction"), package.Path), new UpdateFile(package.Path, package.Size, package.Sha256, null, true), token)) bytes = checked(bytes + package.Size);
+          if (!await UpdateRules.Matches(UpdateRules.Target(Path.Combine(Work(root), "transaction"), package.Path), new UpdateFile(package.Path, package.Size, package.Sha256, null, null), token)) bytes = checked(bytes + package.Size);
         }
       }
       var manifestPaths = new HashSet<string>(manifest.Files.Select(file => file.Path), StringComparer.OrdinalIgnoreCase);
@@ -574,7 +574,7 @@ public sealed class Updater(IFeed? feed, string publicKey, Action<string>? guard
     {
       if (!package.Files.Any(needed.Contains)) continue;
       var archive = UpdateRules.Target(transaction, package.Path);
-      var staged = await UpdateRules.Matches(archive, new UpdateFile(package.Path, package.Size, package.Sha256, null, true), token);
+      var staged = await UpdateRules.Matches(archive, new UpdateFile(package.Path, package.Size, package.Sha256, null, null), token);
       // A package is used when the release is package-only, when it is already staged, or when
       // every one of its files is needed; otherwise its files are downloaded one by one.
       if (authenticated.Manifest.PackageOnly || staged || package.Files.All(needed.Contains))
@@ -628,7 +628,7 @@ public sealed class Updater(IFeed? feed, string publicKey, Action<string>? guard
         var patch = UpdateRules.Target(Path.Combine(transaction, "patches"), delta.Path);
         Directory.CreateDirectory(Path.GetDirectoryName(patch)!);
         if (File.Exists(patch)) File.Delete(patch);
-        await DownloadChecked("releases/" + plan.Manifest.Version + "/" + delta.Path, patch, new(delta.Path, delta.Size, delta.Sha256, null, true), fileProgress, downloadToken);
+        await DownloadChecked("releases/" + plan.Manifest.Version + "/" + delta.Path, patch, new(delta.Path, delta.Size, delta.Sha256, null, null), fileProgress, downloadToken);
         var destination = UpdateRules.Target(root, file.Path);
         // The open handle blocks writers while the base is checked again and decoded.
         using (var current = new FileStream(destination, FileMode.Open, FileAccess.Read, FileShare.Read))
@@ -664,7 +664,7 @@ public sealed class Updater(IFeed? feed, string publicKey, Action<string>? guard
             progress?.Report(new("Downloading package", completed, total));
           }
         });
-        await DownloadChecked(authenticated.Manifest.PackageOnly ? package.Path : "releases/" + plan.Manifest.Version + "/" + package.Path, archive, new(package.Path, package.Size, package.Sha256, null, true), packageProgress, downloadToken);
+        await DownloadChecked(authenticated.Manifest.PackageOnly ? package.Path : "releases/" + plan.Manifest.Version + "/" + package.Path, archive, new(package.Path, package.Size, package.Sha256, null, null), packageProgress, downloadToken);
         packageProgress.Report(package.Size);
       }
       progress?.Report(new("Verifying and staging package", Interlocked.Read(ref completed), total));
