@@ -42,23 +42,9 @@ public static class InstallationReceipt
         return Convert.ToHexString(SHA256.HashData(rsa.ExportSubjectPublicKeyInfo()));
     }
 
-    public static void Save(string root, string trust, string manifestHash, Dictionary<string, VerifiedFile> entries)
-    {
-        var target = Current(root);
-        var temporary = target + ".tmp";
-        Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-        UpdateRules.NoLinks(target);
-        UpdateRules.NoLinks(temporary);
-        // Written to a new file and flushed before it replaces the receipt, so a crash leaves either
-        // the old receipt or the whole new one.
-        if (File.Exists(temporary)) File.Delete(temporary);
-        using (var output = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-        {
-            output.Write(JsonSerializer.SerializeToUtf8Bytes(new ReceiptData(trust, manifestHash, entries), UpdateRules.Json));
-            output.Flush(true);
-        }
-        File.Move(temporary, target, true);
-    }
+    public static void Save(string root, string trust, string manifestHash, Dictionary<string, VerifiedFile> entries) =>
+        InstallationPaths.ReplaceFile(Current(root),
+            JsonSerializer.SerializeToUtf8Bytes(new ReceiptData(trust, manifestHash, entries), UpdateRules.Json));
 
     /// <summary>
     /// Returns null for a missing, unreadable or oversized receipt, or one made for another key.

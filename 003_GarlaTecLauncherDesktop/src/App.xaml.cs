@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace GarlaTec.Launcher.Desktop;
+
+public partial class App : Application
+{
+}
