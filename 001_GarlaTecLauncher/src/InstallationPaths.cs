@@ -63,11 +63,7 @@ public static class InstallationPaths
         UpdateRules.NoLinks(temporary);
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         if (File.Exists(temporary)) File.Delete(temporary);
-        using (var output = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-        {
-            output.Write(bytes);
-            output.Flush(true);
-        }
+        Updater.DurableWrite(temporary, bytes);
         File.Move(temporary, path, true);
     }
 }

@@ -101,7 +101,7 @@ public sealed class Updater(IFeed? feed, string publicKey, Action<string>? guard
     return new(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
   }
 
-  private static void DurableWrite(string path, byte[] bytes)
+  internal static void DurableWrite(string path, byte[] bytes)
   {
     // Creates a new file only and flushes its data to disk before returning.
     using var stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
