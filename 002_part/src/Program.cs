@@ -3,19 +3,16 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Windows;
 using GarlaTec.Launcher;
 
 /// <summary>
-/// The setup's start and its file work: the launcher files it installs are the GarlaTecLauncher*
-/// files published beside the setup, with the distributor's launcher.config.json when there is one.
+/// The setup's file work (its start is in Program.Main.cs): the launcher files it installs are the
+/// GarlaTecLauncher* files published beside the setup, with the distributor's launcher.config.json
+/// when there is one.
 /// </summary>
-internal static class Program {
+internal static partial class Program {
     private const string Executable = "GarlaTecLauncher.exe", ConfigName = "launcher.config.json";
     private static string Source => AppContext.BaseDirectory;
-
-    [STAThread]
-    private static void Main() => new Application().Run(new SetupWindow());
 
     internal static string Normalize(string path) {
         if (string.IsNullOrWhiteSpace(path)) throw new ArgumentException("Enter a folder path.");
