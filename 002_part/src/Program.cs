@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
-using System.Security.Cryptography;
 using System.Text.Json;
 using GarlaTec.Launcher;
 
@@ -59,7 +57,7 @@ internal static partial class Program {
         foreach (var file in LauncherFiles()) {
             var target = Path.Combine(folder, Path.GetFileName(file));
             UpdateRules.NoLinks(target);
-            if (!File.Exists(target) || !SHA256.HashData(File.ReadAllBytes(target)).SequenceEqual(SHA256.HashData(File.ReadAllBytes(file)))) continue;
+            if (!File.Exists(target) || !File.ReadAllBytes(target).AsSpan().SequenceEqual(File.ReadAllBytes(file))) continue;
             File.Delete(target);
             removed++;
         }
