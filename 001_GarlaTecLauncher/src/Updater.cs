@@ -343,6 +343,15 @@ public sealed class Updater(IFeed? feed, string publicKey, Action<string>? guard
     // checked against the manifest they were downloaded for.
     var verified = await ReadManifest(token, resume?.Version ?? active?.Version, resume?.ManifestSha256 ?? active?.ManifestSha256);
     var manifest = verified.Manifest;
+    // A feed without release pointers serves only its latest manifest, so files staged for an
+    // earlier one can never be resumed; they are dropped before the new release is planned.
+    if (!atomicFeed && Resume(root) is { } stale && (stale.Version != manifest.Version || !string.Equals(stale.ManifestSha256, verified.Hash, StringComparison.OrdinalIgnoreCase)))
+      foreach (var name in new[] { "stage", "transports" })
+      {
+        var directory = Path.Combine(Work(root), "transaction", name);
+        UpdateRules.NoLinks(directory);
+        if (Directory.Exists(directory)) Directory.Delete(directory, true);
+      }
     var release = new ReleasePointer(1, manifest.Version, verified.Hash);
     var trust = InstallationReceipt.Trust(publicKey);
     // An interrupted transaction means no current receipt is used for reuse, so every file is

@@ -182,6 +182,24 @@ public class UpdaterTests
     }
 
     [Fact]
+    public async Task Files_staged_for_a_superseded_release_do_not_block_the_next_update()
+    {
+        using var feed = new TestFeed();
+        feed.Publish(TestFeed.Manifest("1", feed.Release("1")));
+        // The game starts while release 1 downloads, so the apply stops with every file staged.
+        var guards = 0;
+        var updater = new Updater(new HttpsFeed(TestFeed.Url, feed), feed.Key.ExportSubjectPublicKeyInfoPem(),
+            _ => { if (++guards == 3) throw new IOException("The game is running."); });
+        using (var plan = await updater.CheckAsync(feed.Game, null, default))
+            await Assert.ThrowsAsync<IOException>(() => updater.ApplyAsync(feed.Game, plan, null, default));
+
+        feed.Publish(TestFeed.Manifest("2", feed.Release("2")));
+        using var installed = await feed.InstallAsync();
+        Assert.True(installed.VerifiedForPlay);
+        Assert.Equal("data 2", File.ReadAllText(feed.GameFile("GarlaTec_Data/data.bin")));
+    }
+
+    [Fact]
     public async Task Verify_rehashes_every_file_and_the_official_config_is_restored()
     {
         using var feed = new TestFeed();
