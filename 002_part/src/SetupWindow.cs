@@ -107,11 +107,12 @@ internal sealed class SetupWindow : Window {
             try {
                 string selected = Program.Normalize(launcher.Text);
                 int removed = await Task.Run(() => Program.Uninstall(selected));
-                // Shortcuts are removed only if they point to this launcher. installed is cleared
-                // after them, so a kept shortcut that throws leaves the state unchanged and shows
-                // its message.
-                Shortcut(selected, true, locations.Desktop); Shortcut(selected, true, locations.StartMenu); installed = false; UpdateActions();
+                // Shortcuts are removed only if they point to this launcher. The files are already
+                // gone, so installed is cleared first, and a shortcut that is kept only adds a warning.
+                installed = false; UpdateActions(); var warnings = new List<string>();
+                foreach (string folder in new[] { locations.Desktop, locations.StartMenu }) try { Shortcut(selected, true, folder); } catch (Exception ex) { warnings.Add(ex.Message); }
                 status.Text = $"Launcher uninstalled. Files removed: {removed}. Your game and personal files were kept.";
+                if (warnings.Count > 0) status.Text += " Warnings: " + string.Join(" ", warnings);
             } catch (Exception ex) { status.Text = ex.Message; } finally { SetBusy(false); }
         };
         cancel.Click += (_, _) => { if (!busy) Close(); };
