@@ -1,22 +1,13 @@
 using System;
 using System.Buffers;
-using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Security;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using System.Text.Unicode;
 using System.Threading;
 using System.Threading.Tasks;
-using Environ = System.Environment;
 
 namespace GarlaTec.Launcher;
 
@@ -61,6 +52,6 @@ public sealed class HttpsFeed : IVerifiedFeed, IDisposable
     /// </summary>
     Task IVerifiedFeed.DownloadVerifiedAsync(string path, string destination, UpdateFile expected, IProgress<long>? progress, CancellationToken token) => DownloadCoreAsync(path, destination, expected.Size, expected.Sha256, progress, token);
     async Task DownloadCoreAsync(string path, string destination, long expectedSize, string? expectedHash, IProgress<long>? progress, CancellationToken token)
-    { using var response = await OpenAsync(path, token); if (response.Content.Headers.ContentLength is { } length && length != expectedSize) throw new InvalidDataException("The HTTP download size does not match the manifest."); using var input = await response.Content.ReadAsStreamAsync(token); using var output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, true); using var hash = expectedHash == null ? null : IncrementalHash.CreateHash(HashAlgorithmName.SHA256); var buffer = ArrayPool<byte>.Shared.Rent(128 * 1024); try { var total = 0L; int count; while ((count = await input.ReadAsync(buffer, token)) > 0) { total += count; if (total > expectedSize) throw new InvalidDataException("The download exceeded the expected size."); await output.WriteAsync(buffer.AsMemory(0, count), token); hash?.AppendData((ReadOnlySpan<byte>)buffer.AsSpan(0, count)); progress?.Report(total); } if (total != expectedSize) throw new InvalidDataException("The download is incomplete."); if (hash != null && !Convert.ToHexString(hash.GetHashAndReset()).Equals(expectedHash, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("SHA-256 verification failed: " + path); token.ThrowIfCancellationRequested(); output.Flush(true); } finally { ArrayPool<byte>.Shared.Return(buffer); } }
+    { using var response = await OpenAsync(path, token); if (response.Content.Headers.ContentLength is { } length && length != expectedSize) throw new InvalidDataException("The HTTP download size does not match the manifest."); using var input = await response.Content.ReadAsStreamAsync(token); using var output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, true); using var hash = expectedHash == null ? null : IncrementalHash.CreateHash(HashAlgorithmName.SHA256); var buffer = ArrayPool<byte>.Shared.Rent(128 * 1024); try { var total = 0L; int count; while ((count = await input.ReadAsync(buffer, token)) > 0) { total += count; if (total > expectedSize) throw new InvalidDataException("The download exceeded the expected size."); await output.WriteAsync(buffer.AsMemory(0, count), token); hash?.AppendData(buffer.AsSpan(0, count)); progress?.Report(total); } if (total != expectedSize) throw new InvalidDataException("The download is incomplete."); if (hash != null && !Convert.ToHexString(hash.GetHashAndReset()).Equals(expectedHash, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("SHA-256 verification failed: " + path); token.ThrowIfCancellationRequested(); output.Flush(true); } finally { ArrayPool<byte>.Shared.Return(buffer); } }
     public void Dispose() => client.Dispose();
 }

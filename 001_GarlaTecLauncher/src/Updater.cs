@@ -58,11 +58,11 @@ public sealed class Updater(IFeed? feed, string publicKey, Action<string>? guard
       var current = InstallationReceipt.Token(path);
       // Non-critical files may be trusted from the previous receipt when their token still
       // matches; critical files are always hashed again.
-      var reused = !Critical(file) && InstallationReceipt.CanReuse(previous, file, current)
+      var verified = !Critical(file) && InstallationReceipt.CanReuse(previous, file, current)
         ? new VerifiedFile(file, current)
         : await VerifyFile(path, file, token);
-      if (reused is null) throw new InvalidDataException("The file changed before verification: " + file.Path);
-      entries.Add(file.Path, reused);
+      if (verified is null) throw new InvalidDataException("The file changed before verification: " + file.Path);
+      entries.Add(file.Path, verified);
     }
     // The session has to be current after every entry is built; a change anywhere under the root
     // fails certification rather than writing a receipt.
@@ -86,7 +86,7 @@ public sealed class Updater(IFeed? feed, string publicKey, Action<string>? guard
 
   private static string Work(string root)
   {
-    var work = Path.Combine(root, ".beldevo-launcher");
+    var work = Path.Combine(root, UpdateRules.WorkName);
     UpdateRules.NoLinks(work);
     Directory.CreateDirectory(work);
     return work;
@@ -119,42 +119,37 @@ public sealed class Updater(IFeed? feed, string publicKey, Action<string>? guard
     var journal = Path.Combine(transaction, "journal.json");
     UpdateRules.NoLinks(journal);
     if (!File.Exists(journal)) return;
-    // This check is always true here because the line above has already returned when the journal
-    // is missing.
-    if (File.Exists(journal))
+    // Journals over 16 MiB are refused instead of being deserialized.
+    if (new FileInfo(journal).Length > 16L * 1024 * 1024) throw new IOException("Invalid recovery journal.");
+    // Entries are undone in reverse journal order, so the last change is rolled back first.
+    foreach (var entry in (JsonSerializer.Deserialize<List<JournalEntry>>(File.ReadAllBytes(journal), UpdateRules.Json) ?? throw new IOException("Invalid recovery journal.")).AsEnumerable().Reverse())
     {
-      // Journals over 16 MiB are refused instead of being deserialized.
-      if (new FileInfo(journal).Length > 16L * 1024 * 1024) throw new IOException("Invalid recovery journal.");
-      // Entries are undone in reverse journal order, so the last change is rolled back first.
-      foreach (var entry in (JsonSerializer.Deserialize<List<JournalEntry>>(File.ReadAllBytes(journal), UpdateRules.Json) ?? throw new IOException("Invalid recovery journal.")).AsEnumerable().Reverse())
+      var destination = UpdateRules.Target(root, entry.Path);
+      var backup = UpdateRules.Target(Path.Combine(transaction, "backup"), entry.Path);
+      var rolledBack = UpdateRules.Target(Path.Combine(transaction, "stage"), entry.Path);
+      if (entry.Removed)
       {
-        var destination = UpdateRules.Target(root, entry.Path);
-        var backup = UpdateRules.Target(Path.Combine(transaction, "backup"), entry.Path);
-        var rolledBack = UpdateRules.Target(Path.Combine(transaction, "stage"), entry.Path);
-        if (entry.Removed)
+        // Restore a removed file only when its original is still in the backup.
+        if (File.Exists(backup))
         {
-          // Restore a removed file only when its original is still in the backup.
-          if (File.Exists(backup))
-          {
-            Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
-            if (File.Exists(destination)) throw new IOException("A removed file reappeared during recovery: " + entry.Path);
-            File.Move(backup, destination);
-          }
+          Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
+          if (File.Exists(destination)) throw new IOException("A removed file reappeared during recovery: " + entry.Path);
+          File.Move(backup, destination);
         }
-        else if (entry.Existed && File.Exists(backup))
-        {
-          // Put the original back; the installed copy returns to the staging area unless one is already there.
-          Directory.CreateDirectory(Path.GetDirectoryName(rolledBack)!);
-          // File.Replace needs an existing destination, hence the Move fallback; passing null as
-          // the backup name drops the installed copy when the staging slot is already taken.
-          if (File.Exists(destination)) File.Replace(backup, destination, File.Exists(rolledBack) ? null : rolledBack);
-          else File.Move(backup, destination);
-        }
-        else if (!entry.Existed && !File.Exists(rolledBack) && File.Exists(destination))
-        {
-          Directory.CreateDirectory(Path.GetDirectoryName(rolledBack)!);
-          File.Move(destination, rolledBack);
-        }
+      }
+      else if (entry.Existed && File.Exists(backup))
+      {
+        // Put the original back; the installed copy returns to the staging area unless one is already there.
+        Directory.CreateDirectory(Path.GetDirectoryName(rolledBack)!);
+        // File.Replace needs an existing destination, hence the Move fallback; passing null as
+        // the backup name drops the installed copy when the staging slot is already taken.
+        if (File.Exists(destination)) File.Replace(backup, destination, File.Exists(rolledBack) ? null : rolledBack);
+        else File.Move(backup, destination);
+      }
+      else if (!entry.Existed && !File.Exists(rolledBack) && File.Exists(destination))
+      {
+        Directory.CreateDirectory(Path.GetDirectoryName(rolledBack)!);
+        File.Move(destination, rolledBack);
       }
     }
     // The journal is deleted only after every entry is undone; if recovery throws, the journal
@@ -374,7 +369,7 @@ public sealed class Updater(IFeed? feed, string publicKey, Action<string>? guard
     try
     {
       // A receipt for this exact release is enough once the critical launch files hash correctly.
-      if (allowCertifiedRelease && receipt?.ManifestHash == verified.Hash && receipt.Files.ContainsKey(OfficialConfig) && receipt.Files.ContainsKey("GarlaTec.exe") && await CheckLaunchFilesAsync(root, manifest.Files, token) && session.Current)
+      if (allowCertifiedRelease && receipt?.ManifestHash == verified.Hash && receipt.Files.ContainsKey(OfficialConfig) && receipt.Files.ContainsKey(UpdateRules.GameExe) && await CheckLaunchFilesAsync(root, manifest.Files, token) && session.Current)
       {
         sessionHandedOff = true;
         return Plan([], 0, null, true, true, null);
@@ -723,9 +718,8 @@ public sealed class Updater(IFeed? feed, string publicKey, Action<string>? guard
       }
 
       // The journal records which paths existed before any of them is changed, so recovery can roll back.
-      var transactionEntries = plan.Pending.Select<UpdateFile, JournalEntry>(f => new(f.Path, File.Exists(UpdateRules.Target(root, f.Path)), false))
-        .Concat(removedEntries.Select<UpdateFile, JournalEntry>(f => new(f.Path, true, true)));
-      var journal = transactionEntries.ToList();
+      var journal = plan.Pending.Select<UpdateFile, JournalEntry>(f => new(f.Path, File.Exists(UpdateRules.Target(root, f.Path)), false))
+        .Concat(removedEntries.Select<UpdateFile, JournalEntry>(f => new(f.Path, true, true))).ToList();
       // The journal has to be on disk before the first file changes, or a crash could not be
       // rolled back.
       DurableWrite(Path.Combine(transaction, "journal.json"), JsonSerializer.SerializeToUtf8Bytes(journal, UpdateRules.Json));
@@ -801,7 +795,7 @@ public sealed class Updater(IFeed? feed, string publicKey, Action<string>? guard
       HasPendingTransaction(root) ||
       InstallationReceipt.Load(root, plan.VerifiedTrust)?.ManifestHash != plan.VerifiedRelease.ManifestSha256)
       throw new IOException("The installation changed. Check the version again before playing.");
-    var executable = Path.Combine(Path.GetFullPath(root), "GarlaTec.exe");
+    var executable = Path.Combine(Path.GetFullPath(root), UpdateRules.GameExe);
     // The executable path is built from the root, and UseShellExecute is off so no shell
     // association is used.
     var info = new ProcessStartInfo(executable){WorkingDirectory = Path.GetFullPath(root), UseShellExecute = false};

@@ -65,7 +65,7 @@ internal static class ZipTransport
             if (file.RemotePath is not null)
             {
                 UpdateRules.RelativePath(file.RemotePath);
-                var releasePrefix = System.Text.RegularExpressions.Regex.Match(
+                var releasePrefix = Regex.Match(
                     file.RemotePath,
                     "^releases/[A-Za-z0-9][A-Za-z0-9._-]{0,63}/files/");
                 // The remote path must be a release prefix followed by exactly the file's own
