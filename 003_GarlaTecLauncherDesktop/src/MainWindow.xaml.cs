@@ -146,7 +146,7 @@ public partial class MainWindow : Window
         installRoot = InstallationPaths.ResolveGame(config, AppContext.BaseDirectory);
         GamePathButton.ToolTip = installRoot;
     }
-    private bool HasClient() => File.Exists(Path.Combine(installRoot, "GarlaTec.exe")) &&
+    private bool HasClient() => File.Exists(Path.Combine(installRoot, UpdateRules.GameExe)) &&
                                 Directory.Exists(Path.Combine(installRoot, "GarlaTec_Data"));
     private static bool HasUpdate(UpdatePlan result) => result.Pending.Count > 0 || (result.Removed?.Count ?? 0) > 0;
     /// <summary>
@@ -160,7 +160,7 @@ public partial class MainWindow : Window
             VerifiedForPlay: true,
             ManifestSha256: not null
         } &&
-        plan.Manifest.Files.Any(file => file.Path.Equals("GarlaTec.exe", StringComparison.OrdinalIgnoreCase)) &&
+        plan.Manifest.Files.Any(file => file.Path.Equals(UpdateRules.GameExe, StringComparison.OrdinalIgnoreCase)) &&
         HasClient();
     private void SetBusy(bool value) {
         // A new token is made only on the change from idle to busy. Calling SetBusy(busy) again
@@ -246,7 +246,7 @@ public partial class MainWindow : Window
         try {
             LoadConfiguration();
             // Link checks on the executable and data folder run before HasClient trusts them.
-            UpdateRules.NoLinks(Path.Combine(installRoot, "GarlaTec.exe"));
+            UpdateRules.NoLinks(Path.Combine(installRoot, UpdateRules.GameExe));
             UpdateRules.NoLinks(Path.Combine(installRoot, "GarlaTec_Data"));
             var installed = HasClient();
             // Set only after configuration loaded and the link checks passed. Update, Verify and
@@ -271,7 +271,7 @@ public partial class MainWindow : Window
     private async Task<bool> ApplyPlanAsync(UpdatePlan result) {
         // This is checked again here because ApplyPlanAsync also receives plans from the Play
         // path.
-        if (!result.Manifest.Files.Any(file => file.Path.Equals("Config/client.json", StringComparison.OrdinalIgnoreCase))) {
+        if (!result.Manifest.Files.Any(file => file.Path.Equals(Updater.OfficialConfig, StringComparison.OrdinalIgnoreCase))) {
             throw new InvalidDataException("Verification requires the official Config/client.json in the active manifest.");
         }
         var repair = result.RepairFiles is {Count: > 0};
@@ -292,7 +292,7 @@ public partial class MainWindow : Window
         try {
             InstallationPaths.EnsureWritable(installRoot);
             fresh = await FetchPlanAsync(forceFull);
-            if (!fresh.Manifest.Files.Any(f => f.Path.Equals("Config/client.json", StringComparison.OrdinalIgnoreCase))) {
+            if (!fresh.Manifest.Files.Any(f => f.Path.Equals(Updater.OfficialConfig, StringComparison.OrdinalIgnoreCase))) {
                 throw new InvalidDataException("Verification requires the official Config/client.json in the active manifest.");
             }
             var initialUpdate = HasUpdate(fresh);
@@ -442,30 +442,30 @@ public partial class MainWindow : Window
 /// Passes only the most recent progress value to the UI thread on a timer, instead of posting every
 /// report.
 /// </summary>
-internal sealed class VisualProgress : System.IProgress<ProgressInfo>, System.IDisposable
+internal sealed class VisualProgress : IProgress<ProgressInfo>, IDisposable
 {
     private ProgressInfo? latest;
     private int disposed;
     private long lastRender;
     private readonly DispatcherTimer timer;
 
-    public VisualProgress(System.Action<ProgressInfo> render)
+    public VisualProgress(Action<ProgressInfo> render)
     {
-        timer = new(System.Windows.Threading.DispatcherPriority.Background)
+        timer = new(DispatcherPriority.Background)
         {
-            Interval = System.TimeSpan.FromMilliseconds(100)
+            Interval = TimeSpan.FromMilliseconds(100)
         };
         timer.Tick += (_, _) =>
         {
-            var now = System.Diagnostics.Stopwatch.GetTimestamp();
+            var now = Stopwatch.GetTimestamp();
             // The timer and this check both use 100 ms, so the UI repaints at most about ten times
             // a second. A lastRender of zero means nothing has been drawn yet, so the first report
             // shows at once.
-            if (lastRender != 0 && System.Diagnostics.Stopwatch.GetElapsedTime(lastRender, now) < System.TimeSpan.FromMilliseconds(100))
+            if (lastRender != 0 && Stopwatch.GetElapsedTime(lastRender, now) < TimeSpan.FromMilliseconds(100))
                 return;
             // Exchange takes the latest report and clears it in one step. Each report is drawn at
             // most once, and reports that arrive between ticks are merged into the newest one.
-            var value = System.Threading.Interlocked.Exchange(ref latest, null);
+            var value = Interlocked.Exchange(ref latest, null);
             if (value is null) return;
             lastRender = now;
             render(value);
@@ -477,14 +477,14 @@ internal sealed class VisualProgress : System.IProgress<ProgressInfo>, System.ID
     {
         // Reports can come from worker threads. After Dispose they are dropped so nothing is drawn
         // for a finished operation.
-        if (System.Threading.Volatile.Read(ref disposed) != 0) return;
-        System.Threading.Interlocked.Exchange(ref latest, value);
+        if (Volatile.Read(ref disposed) != 0) return;
+        Interlocked.Exchange(ref latest, value);
     }
 
     public void Dispose()
     {
-        System.Threading.Interlocked.Exchange(ref disposed, 1);
+        Interlocked.Exchange(ref disposed, 1);
         timer.Stop();
-        System.Threading.Interlocked.Exchange(ref latest, null);
+        Interlocked.Exchange(ref latest, null);
     }
 }
