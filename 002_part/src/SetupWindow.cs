@@ -62,18 +62,18 @@ internal sealed class SetupWindow : Window {
         Width = 900; MinWidth = 640; MinHeight = 724; SizeToContent = SizeToContent.Height; WindowStartupLocation = WindowStartupLocation.CenterScreen;
         Background = Color("#0C0E1C"); Foreground = Color("#F0EDF8"); FontFamily = new("Segoe UI"); FontSize = 14; UseLayoutRounding = true;
         var buttonStyle = new Style(typeof(Button)); buttonStyle.Setters.Add(new Setter(BackgroundProperty, Color("#34304F"))); buttonStyle.Setters.Add(new Setter(ForegroundProperty, Color("#FFFFFF"))); buttonStyle.Setters.Add(new Setter(BorderBrushProperty, Color("#7F6AA7"))); buttonStyle.Setters.Add(new Setter(PaddingProperty, new Thickness(16, 10, 16, 10))); buttonStyle.Setters.Add(new Setter(FontSizeProperty, 14.0)); buttonStyle.Setters.Add(new Setter(MinHeightProperty, 40.0)); Resources.Add(typeof(Button), buttonStyle);
-        var textStyle = new Style(typeof(TextBox)); textStyle.Setters.Add(new Setter(BackgroundProperty, Color("#202239"))); textStyle.Setters.Add(new Setter(ForegroundProperty, Color("#FFFFFF"))); textStyle.Setters.Add(new Setter(BorderBrushProperty, Color("#8876B5"))); textStyle.Setters.Add(new Setter(PaddingProperty, new Thickness(10))); textStyle.Setters.Add(new Setter(FontSizeProperty, 14.0)); textStyle.Setters.Add(new Setter(TextBoxBase.CaretBrushProperty, System.Windows.Media.Brushes.White)); Resources.Add(typeof(TextBox), textStyle);
+        var textStyle = new Style(typeof(TextBox)); textStyle.Setters.Add(new Setter(BackgroundProperty, Color("#202239"))); textStyle.Setters.Add(new Setter(ForegroundProperty, Color("#FFFFFF"))); textStyle.Setters.Add(new Setter(BorderBrushProperty, Color("#8876B5"))); textStyle.Setters.Add(new Setter(PaddingProperty, new Thickness(10))); textStyle.Setters.Add(new Setter(FontSizeProperty, 14.0)); textStyle.Setters.Add(new Setter(TextBoxBase.CaretBrushProperty, Brushes.White)); Resources.Add(typeof(TextBox), textStyle);
 
         var root = new Grid(); root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(210) }); root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); Content = root;
         var header = new Grid { ClipToBounds = true }; root.Children.Add(header);
         // The viewbox values are fractions of the image, showing a crop of the reference picture
         // scaled to fill the header.
         header.Background = new ImageBrush(Asset("Reference.png")) { Viewbox = new Rect(.59, .07, .39, .25), ViewboxUnits = BrushMappingMode.RelativeToBoundingBox, Stretch = Stretch.UniformToFill };
-        header.Children.Add(new Border { Background = new LinearGradientBrush(new GradientStopCollection { new(Color("#F10C0E1C").Color, 0), new(Color("#A00C0E1C").Color, .55), new(Color("#300C0E1C").Color, 1) }, new System.Windows.Point(0, 0), new System.Windows.Point(1, 0)) });
-        var header_content = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(26, 20, 20, 20), VerticalAlignment = VerticalAlignment.Center };
-        header.Children.Add(header_content);
-        header_content.Children.Add(new Image { Source = Asset("Logo.png"), Width = 150, Height = 150, Margin = new Thickness(0, 0, 22, 0) });
-        var title = new StackPanel { VerticalAlignment = VerticalAlignment.Center }; header_content.Children.Add(title);
+        header.Children.Add(new Border { Background = new LinearGradientBrush(new GradientStopCollection { new(Color("#F10C0E1C").Color, 0), new(Color("#A00C0E1C").Color, .55), new(Color("#300C0E1C").Color, 1) }, new Point(0, 0), new Point(1, 0)) });
+        var headerContent = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(26, 20, 20, 20), VerticalAlignment = VerticalAlignment.Center };
+        header.Children.Add(headerContent);
+        headerContent.Children.Add(new Image { Source = Asset("Logo.png"), Width = 150, Height = 150, Margin = new Thickness(0, 0, 22, 0) });
+        var title = new StackPanel { VerticalAlignment = VerticalAlignment.Center }; headerContent.Children.Add(title);
         title.Children.Add(new TextBlock { Text = "GarlaTec", FontFamily = new("Georgia"), FontSize = 40 });
         title.Children.Add(new TextBlock { Text = "Official launcher installer", FontSize = 18, Foreground = Color("#CEC2E8"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) });
         var body = new StackPanel { Margin = new Thickness(26, 12, 26, 22) }; Grid.SetRow(body, 1); root.Children.Add(body);
@@ -86,7 +86,7 @@ internal sealed class SetupWindow : Window {
         options.Children.Add(shortcut); options.Children.Add(launch); form.Children.Add(options); inputs.Add(shortcut); inputs.Add(launch);
         form.Children.Add(new Border { Child = status, Padding = new Thickness(12), BorderBrush = Color("#65438D"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Background = Color("#232039") });
         AutomationProperties.SetLiveSetting(status, AutomationLiveSetting.Polite);
-        var buttons = new WrapPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 20, 0, 0) }; body.Children.Add(buttons);
+        var buttons = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 20, 0, 0) }; body.Children.Add(buttons);
         install.Background = Color("#7130C0"); install.FontWeight = FontWeights.Bold; install.Margin = new Thickness(0, 0, 10, 10);
         remove.Margin = new Thickness(0, 0, 10, 10); reinstall.Margin = new Thickness(0, 0, 10, 10); cancel.Margin = new Thickness(0, 0, 0, 10); buttons.Children.Add(install); buttons.Children.Add(reinstall); buttons.Children.Add(remove); buttons.Children.Add(cancel);
 
@@ -176,7 +176,7 @@ internal sealed class SetupWindow : Window {
             // The game folder moves with the main folder only when the user has not typed in it
             // and it still equals the game folder derived from the previous main folder. A game
             // folder the user chose stays put.
-            bool gameFollowsMain = !gameEdited && Program.Normalize(game.Text).Equals(InstallationPaths.ForRoot(previousMain).Item2, StringComparison.OrdinalIgnoreCase);
+            bool gameFollowsMain = !gameEdited && Program.Normalize(game.Text).Equals(InstallationPaths.ForRoot(previousMain).Game, StringComparison.OrdinalIgnoreCase);
             updatingFields = true;
             try { launcher.Text = derivedLauncher; if (gameFollowsMain) game.Text = derivedGame; previousMain = main; }
             finally { updatingFields = false; }
@@ -242,10 +242,10 @@ internal sealed class SetupWindow : Window {
         // executable and the target directory.
         if (remove && !File.Exists(path)) return;
         if (!remove) { if (!File.Exists(target)) throw new IOException("Cannot create a shortcut because the launcher is missing."); UpdateRules.NoLinks(Path.GetDirectoryName(path)!); Directory.CreateDirectory(Path.GetDirectoryName(path)!); }
-        dynamic shellType = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")!)!;
+        dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")!)!;
         dynamic? shortcut = null;
         try {
-            shortcut = shellType.CreateShortcut(path);
+            shortcut = shell.CreateShortcut(path);
             // The file is checked for existence after CreateShortcut, which only loads or prepares
             // a shortcut object. A shortcut with this name that targets another launcher folder is
             // neither deleted nor overwritten. This holds for both removal and creation.
@@ -255,7 +255,7 @@ internal sealed class SetupWindow : Window {
             // COM objects are released on every path, including when the shortcut is kept or the
             // save fails, so the shell objects do not linger until finalization.
             if (shortcut is not null) Marshal.FinalReleaseComObject(shortcut);
-            Marshal.FinalReleaseComObject(shellType);
+            Marshal.FinalReleaseComObject(shell);
         }
     }
     internal static void VerifyShortcut(string launcher, string path) {
